@@ -80,6 +80,9 @@ public static class ServiceCollectionExtensions
                 throw new ArgumentException($"Unsupported ConnectionStoreType: {storeType}", nameof(storeType));
         }
 
+        // The store is initialized once at host start, whatever its type.
+        services.AddHostedService<ConnectionStoreInitializer<T>>();
+
         return services;
     }
 }
