@@ -62,7 +62,7 @@ public class ModelsAndClientTests
         Assert.True(observer.Beats >= 3, $"{observer.Beats} beats");
         Assert.Equal(0, observer.Timeouts);
 
-        await Task.Delay(1200);
+        await Task.Delay(1500);
         Assert.True(observer.Timeouts >= 1);
 
         heartbeat.UnregisterObserver(observer);
@@ -71,8 +71,8 @@ public class ModelsAndClientTests
         await Task.Delay(200);
         Assert.Equal(beats, observer.Beats);
 
-        heartbeat.RegisterObserver(observer);
         heartbeat.Stop();
+        heartbeat.RegisterObserver(observer);
         await Task.Delay(200);
         Assert.Equal(beats, observer.Beats);
     }

@@ -110,7 +110,7 @@ public sealed class BackEndHosts : IDisposable
             root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar)) ?? throw new InvalidOperationException("Run npm ci first.");
         var port = ModelsAndClientTests.FreePort();
         _azurite = Process.Start(new ProcessStartInfo(Path.Combine(root, "node_modules", ".bin", "azurite-table"),
-            $"--tableHost 127.0.0.1 --tablePort {port} --inMemoryPersistence --skipApiVersionCheck --silent"));
+            $"--tableHost 127.0.0.1 --tablePort {port} --inMemoryPersistence --disableTelemetry --skipApiVersionCheck --silent"));
         AzureConnectionString = "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;" +
             "AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;" +
             $"TableEndpoint=http://127.0.0.1:{port}/devstoreaccount1;";

@@ -222,7 +222,7 @@ namespace SqlServerStandIn
                             WriteDone(w, done, more, 0, 0);
                     }
                 }
-                catch (Exception ex) when (ex is SqliteException or NotSupportedException)
+                catch (SqliteException ex)
                 {
                     WriteError(w, ex.Message, done, more);
                 }
