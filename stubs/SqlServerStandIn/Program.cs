@@ -65,8 +65,7 @@ namespace SqlServerStandIn
                         {
                             0x12 => PreLoginReply(),
                             0x10 => LoginReply(),
-                            0x01 => Execute(Encoding.Unicode.GetString(message, HeadersLength(message),
-                                message.Length - HeadersLength(message)), [], false),
+                            0x01 => Execute(Encoding.Unicode.GetString(message[HeadersLength(message)..]), [], false),
                             0x03 => Rpc(message),
                             _ => Tokens(w => WriteError(w, $"Packet type 0x{type:X2} is not supported.", Done)),
                         };
