@@ -166,10 +166,14 @@ public class HostedStoreTests(BackEndHosts hosts)
         await store.AddConnectionAsync(client, new TestConnection { ConnectionId = "c2", ServerInstanceId = serverA });
         Assert.Equal(1, await store.CountAsync(serverA));
         Assert.Equal("c2", (await store.GetConnectionAsync(client, serverA)).ConnectionId);
-        Assert.Null(await store.GetConnectionAsync(client, serverB, onlyIfOwnedByThisServer: false));
+        Assert.Equal(serverA, (await store.GetConnectionAsync(client, serverB, onlyIfOwnedByThisServer: false)).ServerInstanceId);
         Assert.False(await store.ContainsClientAsync(client, serverB));
 
         Assert.False(await store.RemoveConnectionAsync(client, "c1", serverA));
+        // A reconnect that lands between the remove's read and its delete keeps its row.
+        using (new ReconnectBeforeDelete(store, client, serverA))
+            Assert.False(await store.RemoveConnectionAsync(client, "c2", serverA));
+        Assert.Equal("c3", (await store.GetConnectionAsync(client, serverA)).ConnectionId);
         Assert.True(await store.RemoveConnectionAsync(client, "stale", serverA, force: true));
         Assert.False(await store.ContainsClientAsync(client, serverA));
         Assert.False(await store.RemoveConnectionAsync(client, "c2", serverA));
@@ -204,6 +208,41 @@ public class HostedStoreTests(BackEndHosts hosts)
         Assert.Contains("while connected: count=1, owner=True", $"{output}");
         Assert.Contains("after disconnect: count=0, owner=False", $"{output}");
     }
+}
+
+/// <summary>
+/// Adds connection c3 for a client while the table client starts a delete, as a reconnect would.
+/// </summary>
+internal sealed class ReconnectBeforeDelete
+    : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>, IDisposable
+{
+    private readonly List<IDisposable> _subscriptions = [];
+    private readonly IConnectionStore<TestConnection> _store;
+    private readonly Guid _client;
+    private readonly string _server;
+
+    public ReconnectBeforeDelete(IConnectionStore<TestConnection> store, Guid client, string server)
+    {
+        (_store, _client, _server) = (store, client, server);
+        _subscriptions.Add(DiagnosticListener.AllListeners.Subscribe(this));
+    }
+
+    public void OnNext(DiagnosticListener listener)
+    {
+        if (listener.Name == "Azure.Data.Tables")
+            _subscriptions.Add(listener.Subscribe(this));
+    }
+
+    public void OnNext(KeyValuePair<string, object> item)
+    {
+        if (item.Key == "TableClient.DeleteEntity.Start")
+            _store.AddConnectionAsync(_client, new TestConnection { ConnectionId = "c3", ServerInstanceId = _server }).GetAwaiter().GetResult();
+    }
+
+    public void Dispose() => _subscriptions.ForEach(s => s.Dispose());
+
+    public void OnCompleted() { }
+    public void OnError(Exception error) { }
 }
 
 public sealed class TestConnection : IConnectionData

@@ -63,10 +63,16 @@ namespace obletec.Core.SignalR.Server.Services
             var rowKey = RowKeyFor(clientId);
             try
             {
-                // The lookup uses serverInstanceId as the partition key, so a row held under
-                // another server's partition is reported as not found.
-                var response = await _table.GetEntityAsync<ConnectionEntity>(serverInstanceId, rowKey);
-                var entity = response.Value;
+                // The owner's lookup reads serverInstanceId's partition; otherwise the client's
+                // row is looked up in every partition, and the latest written one is taken.
+                var entity = onlyIfOwnedByThisServer
+                    ? (await _table.GetEntityAsync<ConnectionEntity>(serverInstanceId, rowKey)).Value
+                    : await _table.QueryAsync<ConnectionEntity>(e => e.RowKey == rowKey)
+                        .OrderByDescending(e => e.Timestamp).FirstOrDefaultAsync();
+                if (entity == null)
+                {
+                    return null;
+                }
 
                 // A point read already matches the partition key, so this check only returns null
                 // if the stored key differs from the requested one.
@@ -78,9 +84,7 @@ namespace obletec.Core.SignalR.Server.Services
 
                 var obj = new T();
                 obj.ConnectionId = entity.ConnectionId;
-                // The owner is taken from the argument rather than the row; both are equal
-                // whenever this line is reached.
-                obj.ServerInstanceId = serverInstanceId;
+                obj.ServerInstanceId = entity.PartitionKey;
                 obj.ConnectedAtUtc = entity.ConnectedAtUtc;
 
                 return obj;
@@ -127,14 +131,19 @@ namespace obletec.Core.SignalR.Server.Services
                 }
 
                 var partitionKey = serverInstanceId;
-                // ETag.All deletes regardless of concurrent changes since the read, so an upsert
-                // made between the read and this call is removed too.
-                await _table.DeleteEntityAsync(partitionKey, rowKey, ETag.All);
+                // Without force, the delete only matches the row version read, so an upsert made
+                // between the read and this call keeps its row; with force, ETag.All removes it too.
+                await _table.DeleteEntityAsync(partitionKey, rowKey, force ? ETag.All : ent.ETag);
 
                 _logger.LogInformation(
                     "Removed connection: ClientId={ClientId}, Conn={Conn}, Forced={Forced}",
                     clientId, connectionId, force);
                 return true;
+            }
+            catch (RequestFailedException rfe) when (rfe.Status == 412)
+            {
+                // The row changed since the read, so it belongs to a newer connection.
+                return false;
             }
             catch (RequestFailedException rfe) when (rfe.Status == 404)
             {
