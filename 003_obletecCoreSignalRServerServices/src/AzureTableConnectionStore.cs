@@ -130,10 +130,9 @@ namespace obletec.Core.SignalR.Server.Services
                     }
                 }
 
-                var partitionKey = serverInstanceId;
                 // Without force, the delete only matches the row version read, so an upsert made
                 // between the read and this call keeps its row; with force, ETag.All removes it too.
-                await _table.DeleteEntityAsync(partitionKey, rowKey, force ? ETag.All : ent.ETag);
+                await _table.DeleteEntityAsync(serverInstanceId, rowKey, force ? ETag.All : ent.ETag);
 
                 _logger.LogInformation(
                     "Removed connection: ClientId={ClientId}, Conn={Conn}, Forced={Forced}",
