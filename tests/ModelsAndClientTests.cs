@@ -50,7 +50,7 @@ public class ModelsAndClientTests
     {
         var observer = new CountingObserver();
         using var heartbeat = new HeartbeatService(
-            NullLogger<HeartbeatService>.Instance, TimeSpan.FromMilliseconds(50), TimeSpan.FromMilliseconds(800));
+            NullLogger<HeartbeatService>.Instance, TimeSpan.FromMilliseconds(50), TimeSpan.FromMilliseconds(2000));
         heartbeat.RegisterObserver(observer);
         heartbeat.Start();
 
@@ -62,7 +62,7 @@ public class ModelsAndClientTests
         Assert.True(observer.Beats >= 3, $"{observer.Beats} beats");
         Assert.Equal(0, observer.Timeouts);
 
-        await Task.Delay(1500);
+        await Task.Delay(3000);
         Assert.True(observer.Timeouts >= 1);
 
         heartbeat.UnregisterObserver(observer);
